@@ -5,7 +5,7 @@ using System.IO;
 using Xunit;
 
 namespace WelvaTia.Tests {
-    // Runs the built WelvaTia.exe as a user does: mono WelvaTia.exe ARGS.
+    // Runs the built WelvaTia.exe as a user does: mono WelvaTia.exe ARGS (under stubs/run, for --selftest).
     public class ExeTests {
         static string Run(string args) {
             var psi = new ProcessStartInfo("mono", "\"" + typeof(App).Assembly.Location + "\" " + args) {
@@ -32,6 +32,11 @@ namespace WelvaTia.Tests {
                 Assert.Equal(Logic.Back("A", true).ToArgb(), bmp.GetPixel(213, 35).ToArgb());
             }
             File.Delete(png);
+        }
+
+        [Fact]
+        public void SelfTestReadsHiraganaKatakanaAndOff() {
+            Assert.Equal("on=あ kata=カ off=A", Run("--selftest").Trim());
         }
     }
 }
