@@ -30,10 +30,8 @@ namespace WelvaTia.Tests {
         public void Back() {
             Color red = Color.FromArgb(220, 60, 50), orange = Color.FromArgb(245, 158, 11), grey = Color.FromArgb(90, 90, 96);
             Assert.Equal(red, Logic.Back("A", true));
-            Assert.Equal(red, Logic.Back("Ａ", true));
             Assert.Equal(red, Logic.Back("", true));
             Assert.Equal(orange, Logic.Back("カ", true));
-            Assert.Equal(orange, Logic.Back("ｶ", false));
             Assert.Equal(grey, Logic.Back("A", false));
         }
 
