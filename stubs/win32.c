@@ -40,10 +40,10 @@ static HookProc keyboard_hook, mouse_hook;
 static WinEventProc foreground_hook;
 
 static void ime_start(void) {
-    const char *v = getenv("WIN32_IME");
+    const char *v;
     if (ime_read) return;
     ime_read = 1;
-    if (v) sscanf(v, "%d %d", &ime_open, &ime_conv);
+    if ((v = getenv("WIN32_IME"))) sscanf(v, "%d %d", &ime_open, &ime_conv);
 }
 
 static BOOL foreground_rect(RECT *r) {
