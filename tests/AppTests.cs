@@ -124,8 +124,9 @@ namespace WelvaTia.Tests {
             var next = new App();
             apps.Add(next);
             menu = Field<NotifyIcon>(next, "tray").ContextMenuStrip;
-            Assert.True(Item(Item(menu.Items, "大きさ").DropDownItems, "大").Checked);
-            Assert.False(Item(Item(menu.Items, "大きさ").DropDownItems, "中").Checked);
+            var sizes = Item(menu.Items, "大きさ").DropDownItems;
+            Assert.True(Item(sizes, "大").Checked);
+            Assert.False(Item(sizes, "中").Checked);
             Assert.False(Item(menu.Items, "CapsLock も出す").Checked);
         }
 
