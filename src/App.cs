@@ -230,9 +230,9 @@ namespace WelvaTia {
                 kbHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, kbProc, NativeMethods.GetModuleHandle(null), 0);
             }
             // The mouse hook is installed only for always mode and is never removed on leaving it;
-            // while the badge is hidden it does nothing.
+            // outside always mode, or while the badge is hidden, it does nothing.
             if (Always && msHook == IntPtr.Zero) {
-                msProc = (c2, w, l) => { if (c2 >= 0 && w.ToInt32() == NativeMethods.WM_MOUSEMOVE && badge.Visible) {
+                msProc = (c2, w, l) => { if (c2 >= 0 && w.ToInt32() == NativeMethods.WM_MOUSEMOVE && Always && badge.Visible) {
                         Point mp = Cursor.Position; badge.Location = Logic.Near(mp, badge.Size, Screen.FromPoint(mp).WorkingArea, 14); }
                     return NativeMethods.CallNextHookEx(msHook, c2, w, l); };
                 msHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_MOUSE_LL, msProc, NativeMethods.GetModuleHandle(null), 0);

@@ -99,6 +99,18 @@ namespace WelvaTia.Tests {
             Assert.True(badge.Visible);
             Point mp = Cursor.Position;
             Assert.Equal(Logic.Near(mp, badge.Size, Screen.FromPoint(mp).WorkingArea, 14), badge.Location);
+
+            // Back in flash mode, the mouse no longer moves a badge shown on a switch.
+            Item(Field<NotifyIcon>(app, "tray").ContextMenuStrip.Items, "切り替えた時だけ出す").PerformClick();
+            Ime(true, NativeMethods.IME_CMODE_NATIVE | NativeMethods.IME_CMODE_FULLSHAPE);
+            Assert.True(StubInput(NativeMethods.WM_KEYUP));
+            Pump(200);
+            Assert.True(badge.Visible);
+            Point shown = badge.Location;
+            Cursor.Position = new Point(600, 400);
+            Assert.True(StubInput(NativeMethods.WM_MOUSEMOVE));
+            Pump(100);
+            Assert.Equal(shown, badge.Location);
         }
 
         [Fact]
