@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace WelvaTia {
     // ふきだし（角丸・言葉＋aA）
     class Badge : Form {
-        public string Text2 = "";
+        public string Label = "";
         public Color Col = Color.Gray;
         /// <summary>
         /// Borderless, taskbar-less, topmost badge that is moved by hand; App sets Bounds before
@@ -60,7 +60,7 @@ namespace WelvaTia {
             // Text height is 45% of the badge height, for example about 16 px on a 36 px badge.
             using (var f = new Font("Yu Gothic UI", Height * 0.45f, FontStyle.Bold, GraphicsUnit.Pixel))
             using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) {
-                g.DrawString(Text2, f, Brushes.White, new RectangleF(0, 0, Width, Height), sf);
+                g.DrawString(Label, f, Brushes.White, new RectangleF(0, 0, Width, Height), sf);
             }
         }
     }
@@ -187,7 +187,7 @@ namespace WelvaTia {
             bool switched = label != last;
             last = label;
             if (label == "") { badge.Hide(); return; }
-            badge.Text2 = label;
+            badge.Label = label;
             // Color uses the raw caps state, so a disabled CapsLock option still colors a caps-on
             // alphanumeric badge red.
             badge.Col = Logic.Back(m, caps);
@@ -195,13 +195,13 @@ namespace WelvaTia {
         }
 
         void Show2(bool force) {
-            if (badge.Text2 == "") return;
+            if (badge.Label == "") return;
             IntPtr fg = NativeMethods.GetForegroundWindow();
             NativeMethods.RECT wr;
             if (Get("full") != "0" && NativeMethods.GetWindowRect(fg, out wr) &&
                 Logic.Fullscreen(Rectangle.FromLTRB(wr.Left, wr.Top, wr.Right, wr.Bottom), Screen.FromHandle(fg).Bounds)) { badge.Hide(); return; }
             // Width grows with label length: at 36 px, "A ⇪" (3 chars) gives 36*0.62*3+18 = 84 px.
-            int px = Px(), w = Math.Max(px, (int)(px * 0.62 * badge.Text2.Length + px * 0.5));
+            int px = Px(), w = Math.Max(px, (int)(px * 0.62 * badge.Label.Length + px * 0.5));
             Point anchor = Cursor.Position;
             if (!Always) { // 切り替え時だけ：入力点があれば入力点の横
                 var gti = new NativeMethods.GUITHREADINFO { cbSize = Marshal.SizeOf(typeof(NativeMethods.GUITHREADINFO)) };
@@ -298,7 +298,7 @@ namespace WelvaTia {
                 int x = 10;
                 foreach (var m in new[] { new { s = "あ", m = "あ", c = false }, new { s = "A", m = "A", c = false },
                     new { s = "カ", m = "カ", c = false }, new { s = "A ⇪", m = "A", c = true } }) {
-                    var b = new Badge { Text2 = m.s, Col = Logic.Back(m.m, m.c), Size = new Size(m.s.Length > 1 ? 74 : 52, 52) };
+                    var b = new Badge { Label = m.s, Col = Logic.Back(m.m, m.c), Size = new Size(m.s.Length > 1 ? 74 : 52, 52) };
                     var ss = new Bitmap(b.Width, b.Height); b.DrawToBitmap(ss, new Rectangle(0, 0, b.Width, b.Height));
                     using (var g = Graphics.FromImage(bmp)) { ss.MakeTransparent(Color.Magenta); g.DrawImage(ss, x, 9); }
                     x += b.Width + 14;

@@ -70,19 +70,19 @@ namespace WelvaTia.Tests {
             var app = Start("show=flash");
             var badge = Field<Badge>(app, "badge");
             Assert.True(badge.Visible);
-            Assert.Equal(Logic.Label(App.Read(out caps), false), badge.Text2);
+            Assert.Equal(Logic.Label(App.Read(out caps), false), badge.Label);
 
             Ime(true, NativeMethods.IME_CMODE_NATIVE | NativeMethods.IME_CMODE_FULLSHAPE);
             Assert.True(StubInput(NativeMethods.WM_KEYUP));
             Pump(200);
-            Assert.Equal("あ", badge.Text2);
+            Assert.Equal("あ", badge.Label);
             Assert.Equal(Color.FromArgb(245, 158, 11), badge.Col);
             Assert.Equal("ネコあA（あ）", Field<NotifyIcon>(app, "tray").Text);
 
             Ime(true, NativeMethods.IME_CMODE_NATIVE | NativeMethods.IME_CMODE_KATAKANA | NativeMethods.IME_CMODE_FULLSHAPE);
             Assert.True(StubInput(NativeMethods.EVENT_SYSTEM_FOREGROUND));
             Pump(200);
-            Assert.Equal("カ", badge.Text2);
+            Assert.Equal("カ", badge.Label);
             Assert.True(badge.Visible);
             Pump(1400);
             Assert.False(badge.Visible);
