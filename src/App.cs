@@ -114,7 +114,7 @@ namespace WelvaTia {
             foreach (var sz in new[] { "小", "中", "大" }) {
                 // "x" copies the loop value so each click handler keeps its own size.
                 string x = sz; var it = new ToolStripMenuItem(x) { Checked = (Get("size") == "" ? "中" : Get("size")) == x };
-                it.Click += (s, e) => { Set("size", x); foreach (ToolStripMenuItem z in size.DropDownItems) z.Checked = z == it; Show2(true); };
+                it.Click += (s, e) => { Set("size", x); foreach (ToolStripMenuItem z in size.DropDownItems) z.Checked = z == it; ShowBadge(true); };
                 size.DropDownItems.Add(it);
             }
             var caps = new ToolStripMenuItem("CapsLock も出す") { Checked = Get("caps") != "0" };
@@ -191,10 +191,10 @@ namespace WelvaTia {
             // Color uses the raw caps state, so a disabled CapsLock option still colors a caps-on
             // alphanumeric badge red.
             badge.Col = Logic.Back(m, caps);
-            if (switched || Always) Show2(false);
+            if (switched || Always) ShowBadge(false);
         }
 
-        void Show2(bool force) {
+        void ShowBadge(bool force) {
             if (badge.Label == "") return;
             IntPtr fg = NativeMethods.GetForegroundWindow();
             NativeMethods.RECT wr;
