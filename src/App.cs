@@ -67,7 +67,7 @@ namespace WelvaTia {
 
     class App : Form {
         static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools");
-        static readonly string IniP = Path.Combine(Dir, "ime-indicator.ini");
+        static readonly string IniPath = Path.Combine(Dir, "ime-indicator.ini");
         /// <summary>
         /// An empty or missing "show" key counts as flash mode.
         /// </summary>
@@ -78,7 +78,7 @@ namespace WelvaTia {
         /// choice and only persistence is lost.
         /// </summary>
         void Set(string k, string v) { ini[k] = v; try {
-            Directory.CreateDirectory(Dir); File.WriteAllText(IniP, Logic.ToIni(ini));
+            Directory.CreateDirectory(Dir); File.WriteAllText(IniPath, Logic.ToIni(ini));
         } catch { } }
         readonly NotifyIcon tray = new NotifyIcon();
         readonly Badge badge = new Badge();
@@ -100,7 +100,7 @@ namespace WelvaTia {
         public App() {
             ShowInTaskbar = false; FormBorderStyle = FormBorderStyle.FixedToolWindow;
             Opacity = 0; Text = "ネコあA";
-            try { ini = Logic.ParseIni(File.ReadAllText(IniP)); } catch { } // 初回（ファイルなし）は空
+            try { ini = Logic.ParseIni(File.ReadAllText(IniPath)); } catch { } // 初回（ファイルなし）は空
             tray.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             tray.Text = "ネコあA"; tray.Visible = true;
             var menu = new ContextMenuStrip();
