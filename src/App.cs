@@ -224,17 +224,17 @@ namespace WelvaTia {
             if (kbHook == IntPtr.Zero) {
                 // Only key-up is watched, so the IME has already applied the mode change before
                 // the delayed read.
-                kbProc = (c2, w, l) => { if (c2 >= 0 && (w.ToInt32() == NativeMethods.WM_KEYUP || w.ToInt32() == NativeMethods.WM_SYSKEYUP)) { check.Stop(); check.Start(); }
+                kbProc = (code, w, l) => { if (code >= 0 && (w.ToInt32() == NativeMethods.WM_KEYUP || w.ToInt32() == NativeMethods.WM_SYSKEYUP)) { check.Stop(); check.Start(); }
                     // The chain is always passed on, so other hooks and apps still get every key.
-                    return NativeMethods.CallNextHookEx(kbHook, c2, w, l); };
+                    return NativeMethods.CallNextHookEx(kbHook, code, w, l); };
                 kbHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, kbProc, NativeMethods.GetModuleHandle(null), 0);
             }
             // The mouse hook is installed only for always mode and is never removed on leaving it;
             // outside always mode, or while the badge is hidden, it does nothing.
             if (Always && msHook == IntPtr.Zero) {
-                msProc = (c2, w, l) => { if (c2 >= 0 && w.ToInt32() == NativeMethods.WM_MOUSEMOVE && Always && badge.Visible) {
+                msProc = (code, w, l) => { if (code >= 0 && w.ToInt32() == NativeMethods.WM_MOUSEMOVE && Always && badge.Visible) {
                         Point mp = Cursor.Position; badge.Location = Logic.Near(mp, badge.Size, Screen.FromPoint(mp).WorkingArea, 14); }
-                    return NativeMethods.CallNextHookEx(msHook, c2, w, l); };
+                    return NativeMethods.CallNextHookEx(msHook, code, w, l); };
                 msHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_MOUSE_LL, msProc, NativeMethods.GetModuleHandle(null), 0);
             }
         }
