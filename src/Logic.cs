@@ -23,7 +23,7 @@ namespace WelvaTia {
         public static string Label(string mode, bool caps) {
             // Example: ("あ", true) gives "あ ⇪", ("", true) gives "⇪", and ("", false) gives "".
             if (mode == "" && !caps) return "";
-            return (mode == "" ? "" : mode) + (caps ? (mode == "" ? "⇪" : " ⇪") : "");
+            return mode + (caps ? (mode == "" ? "⇪" : " ⇪") : "");
         }
 
         // 色：CapsLock中の英字は赤、日本語は橙、ほかは灰
