@@ -112,9 +112,8 @@ namespace WelvaTia {
             always.Click += (s, e) => { Set("show", "always"); flash.Checked = false; always.Checked = true; Hooks(); last = ""; Check(); };
             var size = new ToolStripMenuItem("大きさ");
             foreach (var sz in new[] { "小", "中", "大" }) {
-                // "x" copies the loop value so each click handler keeps its own size.
-                string x = sz; var it = new ToolStripMenuItem(x) { Checked = (Get("size") == "" ? "中" : Get("size")) == x };
-                it.Click += (s, e) => { Set("size", x); foreach (ToolStripMenuItem z in size.DropDownItems) z.Checked = z == it; ShowBadge(true); };
+                var it = new ToolStripMenuItem(sz) { Checked = (Get("size") == "" ? "中" : Get("size")) == sz };
+                it.Click += (s, e) => { Set("size", sz); foreach (ToolStripMenuItem z in size.DropDownItems) z.Checked = z == it; ShowBadge(true); };
                 size.DropDownItems.Add(it);
             }
             var caps = new ToolStripMenuItem("CapsLock も出す") { Checked = Get("caps") != "0" };
