@@ -295,11 +295,11 @@ namespace WelvaTia {
                 var bmp = new Bitmap(300, 70);
                 using (var g = Graphics.FromImage(bmp)) g.Clear(Color.White);
                 int x = 10;
-                foreach (var m in new[] { new { s = "あ", m = "あ", c = false }, new { s = "A", m = "A", c = false },
-                    new { s = "カ", m = "カ", c = false }, new { s = "A ⇪", m = "A", c = true } }) {
-                    var b = new Badge { Label = m.s, Col = Logic.Back(m.m, m.c), Size = new Size(m.s.Length > 1 ? 74 : 52, 52) };
-                    var ss = new Bitmap(b.Width, b.Height); b.DrawToBitmap(ss, new Rectangle(0, 0, b.Width, b.Height));
-                    using (var g = Graphics.FromImage(bmp)) { ss.MakeTransparent(Color.Magenta); g.DrawImage(ss, x, 9); }
+                foreach (var one in new[] { new { label = "あ", mode = "あ", caps = false }, new { label = "A", mode = "A", caps = false },
+                    new { label = "カ", mode = "カ", caps = false }, new { label = "A ⇪", mode = "A", caps = true } }) {
+                    var b = new Badge { Label = one.label, Col = Logic.Back(one.mode, one.caps), Size = new Size(one.label.Length > 1 ? 74 : 52, 52) };
+                    var shot = new Bitmap(b.Width, b.Height); b.DrawToBitmap(shot, new Rectangle(0, 0, b.Width, b.Height));
+                    using (var g = Graphics.FromImage(bmp)) { shot.MakeTransparent(Color.Magenta); g.DrawImage(shot, x, 9); }
                     x += b.Width + 14;
                 }
                 bmp.Save(args[1]); return;
